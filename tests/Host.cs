@@ -1,0 +1,27 @@
+using System;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+// The engine, the loader and the game are static, as in the host: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>Each test loads the example's scene on a config folder of its own and clears it afterwards.</summary>
+public abstract class Host : IDisposable
+{
+    protected readonly string ConfigPath = Path.Combine(Path.GetTempPath(), "graffiti-" + Guid.NewGuid().ToString("N"));
+    protected readonly StringWriter Log = new();
+    readonly TextWriter console = Console.Out;
+    Scene scene;
+
+    protected Host() => Console.SetOut(Log);
+
+    protected Scene Scene => scene ??= new Scene(ConfigPath);
+
+    public void Dispose()
+    {
+        PlayerLoop.Clear();
+        Console.SetOut(console);
+        if (Directory.Exists(ConfigPath)) Directory.Delete(ConfigPath, true);
+    }
+}
