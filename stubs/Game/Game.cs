@@ -43,7 +43,7 @@ public sealed class EmoteWheel : MonoBehaviour
     public Button prevButton, nextButton;
     /// <summary>The game's emotes, eight a page.</summary>
     public EmoteWheelData[] emotes = new EmoteWheelData[0];
-    internal EmoteWheelSlice hovered;
+    internal EmoteWheelData hovered;
 
     void Awake()
     {
@@ -74,7 +74,7 @@ public sealed class EmoteWheel : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Choose()
     {
-        if (hovered && hovered.data != null && Character.localCharacter) Character.localCharacter.lastEmote = hovered.data.emoteName;
+        if (hovered != null && Character.localCharacter) Character.localCharacter.lastEmote = hovered.emoteName;
     }
 }
 
@@ -95,8 +95,8 @@ public sealed class EmoteWheelSlice : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Hover()
     {
-        if (data == null) return;
-        wheel.hovered = this;
+        if (!button.interactable) return;
+        wheel.hovered = data;
         wheel.selectedEmoteName.text = data.emoteName;
     }
 
@@ -104,7 +104,7 @@ public sealed class EmoteWheelSlice : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Dehover()
     {
-        if (wheel.hovered != this) return;
+        if (wheel.hovered != data) return;
         wheel.hovered = null;
         wheel.selectedEmoteName.text = "";
     }
