@@ -84,16 +84,19 @@ internal sealed class Frames
             stream.Position = 0;
         }
         using var image = Image.FromStream(stream);
-        int count = image.RawFormat.Guid == ImageFormat.Gif.Guid ? image.GetFrameCount(FrameDimension.Time) : 1;
+        // libgdiplus lists a GIF's frames as pages, Windows' GDI+ as time, so the image's own
+        // dimension is used.
+        var dimension = new FrameDimension(image.FrameDimensionsList[0]);
+        int count = image.RawFormat.Guid == ImageFormat.Gif.Guid ? image.GetFrameCount(dimension) : 1;
         var output = new Frames(image.Width, image.Height, count);
-        // This property is read as 32-bit centisecond delays, one per frame. It is read only for
-        // images with more than one frame.
-        byte[] delays = count > 1 && Array.IndexOf(image.PropertyIdList, 0x5100) >= 0
-            ? image.GetPropertyItem(0x5100).Value : Array.Empty<byte>();
         using var canvas = new Bitmap(output.Width, output.Height);
         for (int i = 0; i < count; i++)
         {
-            if (count > 1) image.SelectActiveFrame(FrameDimension.Time, i);
+            if (count > 1) image.SelectActiveFrame(dimension, i);
+            // This property is read as 32-bit centisecond delays, one per frame, or only the active
+            // frame's under libgdiplus. It is read only for images with more than one frame.
+            byte[] delays = count > 1 && Array.IndexOf(image.PropertyIdList, 0x5100) >= 0
+                ? image.GetPropertyItem(0x5100).Value : Array.Empty<byte>();
             using (var g = Graphics.FromImage(canvas))
             {
                 // SourceCopy replaces the canvas pixels, so transparent areas do not keep the
@@ -101,7 +104,8 @@ internal sealed class Frames
                 g.CompositingMode = CompositingMode.SourceCopy; g.DrawImage(image, 0, 0, output.Width, output.Height);
             }
             // A missing or zero delay falls back to .1 s.
-            int centiseconds = delays.Length >= 4 * (i + 1) ? BitConverter.ToInt32(delays, i * 4) : 0;
+            int at = delays.Length >= 4 * count ? i * 4 : 0;
+            int centiseconds = delays.Length >= at + 4 ? BitConverter.ToInt32(delays, at) : 0;
             output.Add(canvas, centiseconds > 0 ? centiseconds * .01 : .1);
         }
         return output;
@@ -168,6 +172,8 @@ internal sealed class Frames
                     // Blend op 0 replaces the pixels in the region. Any other value alpha-blends
                     // over them.
                     graphics.CompositingMode = control[25] == 0 ? CompositingMode.SourceCopy : CompositingMode.SourceOver;
+                    // libgdiplus would otherwise clear the canvas outside the region under SourceCopy.
+                    graphics.SetClip(target);
                     graphics.DrawImage(bitmap, target);
                 }
                 int denominator = control[22] * 256 + control[23];
