@@ -33,17 +33,6 @@ public sealed class AimTests : Host
         return Parts().Last();
     }
 
-    static void Click(float seconds = 1 / 60f)
-    {
-        Input.SetMouseButton(0, true);
-        Scene.Frames(1, seconds);
-        Input.SetMouseButton(0, false);
-        Scene.Frames(1);
-    }
-
-    static MeshRenderer[] Parts() =>
-        Object.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None).Where(r => r.name == "Graffiti").ToArray();
-
     GameObject Panel(Vector3 at, float scale = 1)
     {
         var panel = new GameObject("Panel", typeof(MeshFilter), typeof(MeshRenderer), typeof(MeshCollider));

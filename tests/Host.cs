@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -17,6 +18,19 @@ public abstract class Host : IDisposable
     protected Host() => Console.SetOut(Log);
 
     protected Scene Scene => scene ??= new Scene(ConfigPath);
+
+    /// <summary>A left click held for the given seconds.</summary>
+    protected static void Click(float seconds = 1 / 60f)
+    {
+        Input.SetMouseButton(0, true);
+        Scene.Frames(1, seconds);
+        Input.SetMouseButton(0, false);
+        Scene.Frames(1);
+    }
+
+    /// <summary>The spray parts in the scene, the preview's included.</summary>
+    protected static MeshRenderer[] Parts() =>
+        UnityEngine.Object.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None).Where(r => r.name == "Graffiti").ToArray();
 
     public void Dispose()
     {

@@ -183,11 +183,9 @@ public sealed class MediaTests : Host
         Close();
         Cursor.lockState = CursorLockMode.Locked;
         Scene.Frames(5);
-        Input.SetMouseButton(0, true);
+        Click();
         Scene.Frames(1);
-        Input.SetMouseButton(0, false);
-        Scene.Frames(2);
-        var spray = UnityEngine.Object.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None).Single(r => r.name == "Graffiti");
+        var spray = Parts().Single();
         Assert.Same(first, spray.sharedMaterial.mainTexture);
         Open();
         Assert.Same(first, Shown());

@@ -154,7 +154,7 @@ public sealed class WheelTests : Host
         Assert.False(Scene.Player.data.usingEmoteWheel);
         Assert.Equal("1 of 4", Pages);
         MeshRenderer spray = null;
-        Until(() => (spray = Array.Find(UnityEngine.Object.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None), r => r.name == "Graffiti")) != null);
+        Until(() => (spray = Array.Find(Parts(), _ => true)) != null);
         Assert.Equal(2, spray.bounds.size.x, 2);
         Assert.True(Aiming());
     }
