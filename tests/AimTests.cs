@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using UnityEngine;
 using Xunit;
 using Color = UnityEngine.Color;
@@ -17,10 +16,9 @@ public sealed class AimTests : Host
         string path = Path.Combine(Scene.Folder, "a.png");
         if (!File.Exists(path)) using (var picture = new Bitmap(64, 32)) picture.Save(path, ImageFormat.Png);
         Cursor.lockState = CursorLockMode.Locked;
-        Input.SetKey(KeyCode.G, true);
-        Scene.Frames(20);
+        Open();
         Scene.Wheel.slices[0].Hover();
-        for (int i = 0; i < 500 && Scene.Wheel.selectedEmoteName.text is "" or "Loading..."; i++) { Scene.Frames(1); Thread.Sleep(10); }
+        Until(() => Scene.Wheel.selectedEmoteName.text is not ("" or "Loading..."));
         Input.SetKey(KeyCode.G, false);
         Scene.Frames(2);
         return Parts();

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using UnityEngine;
 using Xunit;
 
@@ -18,6 +19,16 @@ public abstract class Host : IDisposable
     protected Host() => Console.SetOut(Log);
 
     protected Scene Scene => scene ??= new Scene(ConfigPath);
+
+    /// <summary>Holds the key until our wheel opens, for at most 60 frames.</summary>
+    protected void Open()
+    {
+        Input.SetKey(KeyCode.G, true);
+        for (int i = 0; i < 60 && !Scene.Player.data.usingEmoteWheel; i++) Scene.Frames(1);
+    }
+
+    /// <summary>Steps frames, giving the loader threads time, until done or 500 frames.</summary>
+    protected static void Until(Func<bool> done) { for (int i = 0; i < 500 && !done(); i++) { Scene.Frames(1); Thread.Sleep(10); } }
 
     /// <summary>A left click held for the given seconds.</summary>
     protected static void Click(float seconds = 1 / 60f)

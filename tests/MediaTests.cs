@@ -5,7 +5,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using PeakGraffiti;
 using UnityEngine;
 using UnityEngine.UI;
@@ -72,17 +71,14 @@ public sealed class MediaTests : Host
         return path;
     }
 
-    static void Wait(Func<bool> done) { for (int i = 0; i < 500 && !done(); i++) { Scene.Frames(1); Thread.Sleep(10); } }
-
     static void Px(byte[] frame, int x, params int[] bgra)
     {
         for (int k = 0; k < 4; k++) Assert.InRange(frame[x * 4 + k], bgra[k] - 2, bgra[k] + 2);
     }
 
-    void Open() { Input.SetKey(KeyCode.G, true); Scene.Frames(20); }
     void Close() { Input.SetKey(KeyCode.G, false); Scene.Frames(1); }
     RawImage Icon => Scene.Wheel.slices[0].image.GetComponentInChildren<RawImage>();
-    Texture Shown() { Wait(() => Icon.enabled); return Icon.texture; }
+    Texture Shown() { Until(() => Icon.enabled); return Icon.texture; }
 
     [Fact]
     public void APngInTheFolderShownOnTheWheelBecomesABgraBottomUpTexture()
@@ -91,7 +87,7 @@ public sealed class MediaTests : Host
         File.WriteAllBytes(Path.Combine(Scene.Folder, "a.png"), Png(3, 2, px));
         Open();
         Scene.Wheel.slices[0].Hover();
-        Wait(() => Scene.Wheel.selectedEmoteName.text == "a.png");
+        Until(() => Scene.Wheel.selectedEmoteName.text == "a.png");
         var texture = Assert.IsType<Texture2D>(Shown());
         Assert.Equal((3, 2), (texture.width, texture.height));
         Assert.Equal(Enumerable.Range(0, 6).SelectMany(i => { Color c = px[(1 - i / 3) * 3 + i % 3]; return new[] { c.B, c.G, c.R, c.A }; }),
@@ -110,7 +106,7 @@ public sealed class MediaTests : Host
         Assert.Equal(0, frames.Pixels[3][11]);
         Px(frames.Pixels[3], 0, 0, 255, 0, 255);
         var media = new Media(path, 0, null, _ => { });
-        Wait(() => { media.Tick(); return media.Texture; });
+        Until(() => { media.Tick(); return media.Texture; });
         var time = typeof(Time).GetProperty(nameof(Time.unscaledTimeAsDouble));
         time.SetValue(null, .15);
         media.Tick();
@@ -146,7 +142,7 @@ public sealed class MediaTests : Host
         File.WriteAllText(path, "broken");
         Open();
         Scene.Wheel.slices[0].Hover();
-        Wait(() => Scene.Wheel.selectedEmoteName.text == "Cannot load file");
+        Until(() => Scene.Wheel.selectedEmoteName.text == "Cannot load file");
         Scene.Frames(10);
         Assert.Equal("Cannot load file", Scene.Wheel.selectedEmoteName.text);
         string[] warnings = Log.ToString().Split('\n').Where(l => l.Contains("[Warning")).ToArray();
@@ -165,7 +161,7 @@ public sealed class MediaTests : Host
         var warnings = new List<string>();
         var video = new Media(Write("clip.mp4", mp4), 0, parent, warnings.Add);
         var broken = new Media(Write("text.mp4", Encoding.ASCII.GetBytes("not a video")), 0, parent, warnings.Add);
-        Wait(() => video.Texture && broken.Failed);
+        Until(() => video.Texture && broken.Failed);
         Assert.Equal((1024, 576), (video.Texture.width, video.Texture.height));
         Assert.IsType<RenderTexture>(video.Texture);
         Assert.Single(warnings);

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Reflection;
-using System.Threading;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -20,14 +19,6 @@ public sealed class WheelTests : Host
         else if (name.EndsWith("4")) File.WriteAllBytes(path, new byte[] { 0, 0, 0, 16, 116, 107, 104, 100, 0, (byte)w, 0, 0, 0, (byte)h, 0, 0 });
         else using (var b = new Bitmap(w, h)) b.Save(path, ImageFormat.Png);
     }
-
-    void Open()
-    {
-        Input.SetKey(KeyCode.G, true);
-        for (int i = 0; i < 60 && !Scene.Player.data.usingEmoteWheel; i++) Scene.Frames(1);
-    }
-
-    void Until(Func<bool> done) { for (int i = 0; i < 300 && !done(); i++) { Scene.Frames(1); Thread.Sleep(10); } }
 
     string Label(int slice)
     {
@@ -153,9 +144,8 @@ public sealed class WheelTests : Host
         Assert.False(Scene.Root.activeSelf);
         Assert.False(Scene.Player.data.usingEmoteWheel);
         Assert.Equal("1 of 4", Pages);
-        MeshRenderer spray = null;
-        Until(() => (spray = Array.Find(Parts(), _ => true)) != null);
-        Assert.Equal(2, spray.bounds.size.x, 2);
+        Until(() => Parts().Length > 0);
+        Assert.Equal(2, Parts()[0].bounds.size.x, 2);
         Assert.True(Aiming());
     }
 
