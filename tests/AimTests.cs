@@ -10,27 +10,6 @@ using Object = UnityEngine.Object;
 
 public sealed class AimTests : Host
 {
-    /// <summary>Chooses slice 0 from the wheel (a 2:1 PNG unless a.png exists) and aims with the cursor locked.</summary>
-    MeshRenderer[] Aim()
-    {
-        string path = Path.Combine(Scene.Folder, "a.png");
-        if (!File.Exists(path)) using (var picture = new Bitmap(64, 32)) picture.Save(path, ImageFormat.Png);
-        Cursor.lockState = CursorLockMode.Locked;
-        Open();
-        Scene.Wheel.slices[0].Hover();
-        Until(() => Scene.Wheel.selectedEmoteName.text is not ("" or "Loading..."));
-        Input.SetKey(KeyCode.G, false);
-        Scene.Frames(2);
-        return Parts();
-    }
-
-    MeshRenderer Place()
-    {
-        Aim();
-        Click();
-        return Parts().Last();
-    }
-
     GameObject Panel(Vector3 at, float scale = 1)
     {
         var panel = new GameObject("Panel", typeof(MeshFilter), typeof(MeshRenderer), typeof(MeshCollider));

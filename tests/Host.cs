@@ -1,4 +1,6 @@
 using System;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -42,6 +44,27 @@ public abstract class Host : IDisposable
     /// <summary>The spray parts in the scene, the preview's included.</summary>
     protected static MeshRenderer[] Parts() =>
         UnityEngine.Object.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None).Where(r => r.name == "Graffiti").ToArray();
+
+    /// <summary>Chooses slice 0 from the wheel (a 2:1 PNG unless a.png exists) and aims with the cursor locked.</summary>
+    protected MeshRenderer[] Aim()
+    {
+        string path = Path.Combine(Scene.Folder, "a.png");
+        if (!File.Exists(path)) using (var picture = new Bitmap(64, 32)) picture.Save(path, ImageFormat.Png);
+        Cursor.lockState = CursorLockMode.Locked;
+        Open();
+        Scene.Wheel.slices[0].Hover();
+        Until(() => Scene.Wheel.selectedEmoteName.text is not ("" or "Loading..."));
+        Input.SetKey(KeyCode.G, false);
+        Scene.Frames(2);
+        return Parts();
+    }
+
+    protected MeshRenderer Place()
+    {
+        Aim();
+        Click();
+        return Parts().Last();
+    }
 
     public void Dispose()
     {

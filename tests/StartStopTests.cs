@@ -33,8 +33,10 @@ public sealed class StartStopTests : Host
     public void DestroyingThePluginRemovesItsPatches()
     {
         Scene scene = Scene;
+        Place();
         Object.Destroy(scene.Plugin.gameObject);
         Scene.Frames(1);
+        Assert.Empty(Parts());
         Input.SetKey(KeyCode.G, true);
         Scene.Frames(30);
         Assert.False(scene.Player.data.usingEmoteWheel);

@@ -239,8 +239,12 @@ namespace UnityEngine
             Each("LateUpdate");
             GUI.Boxes.Clear();
             Each("OnGUI");
-            foreach (Object obj in Destroying.ToArray()) obj.DestroyNow();
-            Destroying.Clear();
+            // A Destroy called from OnDestroy is carried out in the same frame.
+            for (Object[] batch; (batch = Destroying.ToArray()).Length > 0;)
+            {
+                Destroying.Clear();
+                foreach (Object obj in batch) obj.DestroyNow();
+            }
             Input.EndFrame();
         }
 
