@@ -1,11 +1,8 @@
 using System;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
-using Color = UnityEngine.Color;
 using Object = UnityEngine.Object;
 
 public sealed class AimTests : Host
