@@ -75,8 +75,8 @@ internal sealed class Frames
         using var stream = File.OpenRead(file);
         // Checked before any decoding, so oversized files fail at once.
         if (stream.Length > 64L << 20) throw new InvalidDataException("Image exceeds 64 MiB");
-        // Files not named .gif are tried as APNG first. A null return means an ordinary PNG, so
-        // the stream is rewound for GDI+.
+        // Files not named .gif are tried as APNG first. A null return means an ordinary PNG or
+        // another still image, so the stream is rewound for GDI+.
         if (!file.EndsWith(".gif", StringComparison.OrdinalIgnoreCase))
         {
             Frames apng = ReadApng(stream);
@@ -145,7 +145,7 @@ internal sealed class Frames
     {
         // leaveOpen keeps the stream usable, so Read can rewind it after a null return.
         using var png = new BinaryReader(stream, Encoding.ASCII, true);
-        foreach (byte value in Signature) if (png.ReadByte() != value) throw new InvalidDataException();
+        foreach (byte value in Signature) if (png.ReadByte() != value) return null;
         // The header holds IHDR data. Prelude collects PLTE/tRNS chunks that are copied into every
         // frame. Frame builds the current frame's PNG, and control is its fcTL.
         byte[] header = null; Frames output = null; int count = 0; var frame = new MemoryStream();

@@ -131,6 +131,13 @@ public sealed class MediaTests : Host
     {
         var frames = Frames.Read(Write("wide.png", Png(2048, 512, Color.Red)));
         Assert.Equal((1024, 256), (frames.Width, frames.Height));
+        using (var photo = new Bitmap(2048, 512))
+        {
+            var jpeg = new MemoryStream();
+            photo.Save(jpeg, ImageFormat.Jpeg);
+            frames = Frames.Read(Write("photo.jpg", jpeg.ToArray()));
+            Assert.Equal((1024, 256), (frames.Width, frames.Height));
+        }
         Assert.Throws<InvalidDataException>(() => Frames.Read(Write("long.png", Png(8193, 1, Color.Red))));
         Assert.Throws<InvalidDataException>(() => Frames.Read(Write("many.png", Apng(1, 601, (0, 1, Color.Red, 0, 0, 10)))));
     }
