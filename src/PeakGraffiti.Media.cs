@@ -134,7 +134,7 @@ internal sealed class Frames
         void Feed(byte value)
         {
             crc ^= value;
-            for (int i = 0; i < 8; i++) crc = (crc >> 1) ^ (uint)((crc & 1) == 0 ? 0 : 0xedb88320);
+            for (int i = 0; i < 8; i++) crc = (crc >> 1) ^ ((crc & 1) == 0 ? 0 : 0xedb88320);
         }
         foreach (var value in name) Feed(value);
         for (int i = start; i < bytes.Length; i++) Feed(bytes[i]);
@@ -149,7 +149,7 @@ internal sealed class Frames
         // The header holds IHDR data. Prelude collects PLTE/tRNS chunks that are copied into every
         // frame. Frame builds the current frame's PNG, and control is its fcTL.
         byte[] header = null; Frames output = null; int count = 0; var frame = new MemoryStream();
-        System.Drawing.Bitmap canvas = null;
+        Bitmap canvas = null;
         var prelude = new MemoryStream();
         byte[] control = null;
         // Ends the PNG being built, decodes it, draws it onto the canvas and records the result.
@@ -216,7 +216,7 @@ internal sealed class Frames
                 case "acTL":
                     if (output != null) throw new InvalidDataException(); // Duplicate acTL.
                     count = Int(data, 0); output = new(Int(header, 0), Int(header, 4), count);
-                    canvas = new System.Drawing.Bitmap(output.Width, output.Height);
+                    canvas = new Bitmap(output.Width, output.Height);
                     break;
                 case "fcTL":
                     Finish(); control = data;
@@ -229,7 +229,7 @@ internal sealed class Frames
                     }
                     // Each frame becomes its own PNG: the signature, IHDR with the frame's width
                     // and height in place of the image's, then the stored PLTE/tRNS chunks.
-                    frame.SetLength(0); frame.Write(Signature, 0, 8);
+                    frame.SetLength(0); frame.Write(Signature, 0, Signature.Length);
                     var info = (byte[])header.Clone();
                     Array.Copy(data, 4, info, 0, 8);
                     Chunk(frame, "IHDR", info);
