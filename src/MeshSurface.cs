@@ -33,8 +33,8 @@ internal sealed class MeshSurface(System.Action<string> warn)
     /// A 17 by 17 grid of decal-space points for sampling colliders; sampled marks which grid
     /// points found a surface.
     /// </summary>
-    private readonly Vector3[] samples = new Vector3[(Steps + 1) * (Steps + 1)];
-    private readonly bool[] sampled = new bool[(Steps + 1) * (Steps + 1)];
+    private readonly Vector3[] samples = new Vector3[Row * Row];
+    private readonly bool[] sampled = new bool[Row * Row];
     /// <summary>
     /// Scratch polygon for a partly covered grid triangle, which uses at most four slots.
     /// </summary>
@@ -233,14 +233,14 @@ internal sealed class MeshSurface(System.Action<string> warn)
     {
         if (GetGeometry(camera, renderer) is not Geometry geometry) return;
         int owner = targets.Count; targets.Add(renderer.transform);
-        var local = renderer.transform.localToWorldMatrix;
-        var tri = geometry.Indices; var gpu = geometry.Points;
+        var world = renderer.transform.localToWorldMatrix;
+        var triangles = geometry.Indices; var points = geometry.Points;
         // Every triangle of the mesh is added in decal space, with no culling here.
-        for (int i = 0; i + 2 < tri.Length; i += 3)
+        for (int i = 0; i + 2 < triangles.Length; i += 3)
         {
-            var a = Projected(local.MultiplyPoint3x4(gpu[tri[i]]));
-            var b = Projected(local.MultiplyPoint3x4(gpu[tri[i + 1]]));
-            var c = Projected(local.MultiplyPoint3x4(gpu[tri[i + 2]]));
+            var a = Projected(world.MultiplyPoint3x4(points[triangles[i]]));
+            var b = Projected(world.MultiplyPoint3x4(points[triangles[i + 1]]));
+            var c = Projected(world.MultiplyPoint3x4(points[triangles[i + 2]]));
             projection.Add(owner, a, b, c);
         }
     }

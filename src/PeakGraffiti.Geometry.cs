@@ -64,7 +64,7 @@ internal sealed class DecalProjection
         depth = halfDepth;
         faces.Clear();
         visited.Clear();
-        foreach (var f in cells) f?.Clear();
+        foreach (var cell in cells) cell?.Clear();
     }
 
     /// <summary>
@@ -216,11 +216,11 @@ internal sealed class DecalProjection
             // Scanning stops once every piece of the face is gone.
             for (int y = y0; y <= y1 && pieces.Count > 0; y++)
                 for (int x = x0; x <= x1 && pieces.Count > 0; x++)
-                    foreach (int newIndex in cells[y * Grid + x])
+                    foreach (int otherIndex in cells[y * Grid + x])
                     {
-                        var other = faces[newIndex];
-                        if (face.Owner == other.Owner || visited[newIndex] == index) continue;
-                        visited[newIndex] = index;
+                        var other = faces[otherIndex];
+                        if (face.Owner == other.Owner || visited[otherIndex] == index) continue;
+                        visited[otherIndex] = index;
                         // Sign makes the edge planes face inward whatever the winding. Because of
                         // this, the depth normal always has a negative z, so the parts of a piece
                         // on the −z side of the other face are removed.
