@@ -24,7 +24,7 @@ using UnityEngine.Rendering;
 
 namespace PeakGraffiti
 {
-    [BepInPlugin("evreria.peakgraffiti", "P.E.A.K_Graffiti", "0.1.1")]
+    [BepInPlugin(Id, "P.E.A.K_Graffiti", "0.1.1")]
     [HarmonyPatch]
     public sealed class Plugin : BaseUnityPlugin
     {
@@ -417,13 +417,13 @@ namespace PeakGraffiti
             float life = Math.Max(1, lifetime.Value);
             for (int i = sprays.Count - 1; i >= 0; i--)
             {
-                Spray sprite = sprays[i];
-                float alpha = sprite.Lifetime.Opacity(now, life, spare == 0);
+                Spray spray = sprays[i];
+                float alpha = spray.Lifetime.Opacity(now, life, spare == 0);
                 // A spray goes once all its parts' GameObjects are gone or its fade reaches zero.
-                if (!sprite.Alive || alpha <= 0f) { sprite.Dispose(); sprays.RemoveAt(i); continue; }
-                sprite.UpdateDisplay(alpha);
-                if (!sprite.Lifetime.Fading) spare--;
-                keep.Add(sprite.Media);
+                if (!spray.Alive || alpha <= 0f) { spray.Dispose(); sprays.RemoveAt(i); continue; }
+                spray.UpdateDisplay(alpha);
+                if (!spray.Lifetime.Fading) spare--;
+                keep.Add(spray.Media);
             }
             for (int i = cache.Count - 1; i >= 0; i--)
             {
@@ -471,7 +471,7 @@ namespace PeakGraffiti
         {
             // Patches are removed before the sprays, media, icons and plus texture are destroyed.
             harmony.UnpatchSelf();
-            foreach (Spray sprite in sprays) sprite.Dispose();
+            foreach (Spray spray in sprays) spray.Dispose();
             foreach (Media media in cache) media.Dispose();
             foreach (RawImage icon in icons)
                 if (icon) Destroy(icon.gameObject);
