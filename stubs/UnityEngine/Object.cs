@@ -110,7 +110,7 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (destroyed) return;
-            if (this is Behaviour behaviour) behaviour.Stop();
+            if (this is Behaviour behaviour) behaviour.Shutdown();
             gameObject.components.Remove(this);
             base.DestroyNow();
         }
@@ -133,7 +133,7 @@ namespace UnityEngine
             PlayerLoop.Send(this, live ? "OnEnable" : "OnDisable");
         }
 
-        internal void Stop()
+        internal void Shutdown()
         {
             if (running) { running = false; PlayerLoop.Send(this, "OnDisable"); }
             if (awoken) PlayerLoop.Send(this, "OnDestroy");
